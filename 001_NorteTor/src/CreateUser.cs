@@ -8,8 +8,6 @@ namespace NorteTor
 
     using System.Workflow.ComponentModel;
     using System.Workflow.ComponentModel.Compiler;
-    using System.Workflow.ComponentModel.Serialization;
-    using System.Workflow.ComponentModel.Design;
 
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Workflow;

@@ -72,10 +72,13 @@ namespace WorkflowTools
             double do1 = d1.Value;
             double do2 = d2.Value;
 
+            if (do1 == do2)
+                return 0;
+
             if (do1 > do2)
                 return 1;
 
-            return -1;  // Not exactly equal
+            return -1;  // This one's lesser
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Workflow.ComponentModel;
 using System.Workflow.Runtime;
-using System.Workflow.ComponentModel.Design;
-using System.Workflow.Runtime.DebugEngine;
 
 namespace WorkflowTools.Activities
 {

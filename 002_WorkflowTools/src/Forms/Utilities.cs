@@ -68,7 +68,7 @@ namespace WorkflowTools.Forms
         /// <summary>
         /// Opens a separate SPSite and SPWeb from the URL, so disposing them in finally leaves the
         /// caller's web untouched. The association is looked up on the list first and then on the
-        /// item's content type, keyed by templateId. This method always returns null.
+        /// item's content type, keyed by templateId. Returns the started workflow's instance id.
         /// </summary>
         public static string CreateWorkflowInstance(SPWeb thisWeb, 
                                             Guid listId, 
@@ -78,6 +78,7 @@ namespace WorkflowTools.Forms
         {
             SPSite webCollection = null;
             SPWeb webSite = null;
+            string instanceId = null;
 
             try
             {
@@ -97,7 +98,7 @@ namespace WorkflowTools.Forms
                     assoc = item.ContentType.WorkflowAssociations[templateId];
                 }
 
-                webCollection.WorkflowManager.StartWorkflow(item, assoc, instanceData);
+                instanceId = webCollection.WorkflowManager.StartWorkflow(item, assoc, instanceData).InstanceId.ToString();
             }
             catch (Exception)
             {
@@ -121,7 +122,7 @@ namespace WorkflowTools.Forms
                 }
             }
 
-            return null;
+            return instanceId;
         }
 
         /// <summary>

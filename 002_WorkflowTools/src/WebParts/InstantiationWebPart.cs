@@ -26,7 +26,7 @@ namespace WorkflowTools.WebParts
     [Guid("100133b7-5a45-44b3-9b8e-c2478d530e05"),
     XmlRoot(Namespace = "http://schemas.prirevo.com/WorkflowTools"),
     ToolboxData("<{0}:InstantiationWebPart></{0}:InstantiationWebPart")]
-    public class InstantiationWebPart : WebPart
+    public class InstantiationWebPart : Microsoft.SharePoint.WebPartPages.WebPart
     {
         protected Guid _listId = Guid.Empty;
         protected int _listItemId = 0;
@@ -171,7 +171,7 @@ namespace WorkflowTools.WebParts
         /// <returns>string</returns>
         protected String GetContextValue(String id)
         {
-            return Utilities.GetContextValue(this, id);
+            return Forms.Utilities.GetContextValue(this, id);
         }
 
 
@@ -183,7 +183,7 @@ namespace WorkflowTools.WebParts
         /// <returns>HtmlInputHidden</returns>
         protected HtmlInputHidden AddReflectedField(String id, String value)
         {
-            return Utilities.AddReflectedField(this, id, value);
+            return Forms.Utilities.AddReflectedField(this, id, value);
         }
 
 
