@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# run.sh test  - installs what is needed, builds everything and runs the tests
+# run.sh test  - installs what is needed, builds everything, starts the directory server and runs the tests
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_ENV_OPTIONS=--debug
@@ -8,6 +8,8 @@ case "${1:-}" in
     bash scripts/install.sh
     mkdir -p .run
     dotnet build NorteTor.slnx -nologo -v q
+    trap 'bash scripts/directory.sh stop' EXIT
+    bash scripts/directory.sh start
     set +e
     dotnet test NorteTor.slnx --no-build -nologo 2>&1 | tee .run/test.log
     status=${PIPESTATUS[0]}

@@ -259,9 +259,25 @@ namespace NorteTor
             return false;
         }
 
+        /// <summary>
+        /// Sets mail to the first address and proxyAddresses to all of them, the first as the
+        /// primary "SMTP:" one. The attributes that need a mail server's store are not written.
+        /// </summary>
         public bool EnableMailbox(String userDistinguished, String[] emailAddresses)
         {
-            return true;
+            DirectoryAttributeModification mail = new DirectoryAttributeModification();
+            mail.Name = LDAP_ATTR_MAIL;
+            mail.Add(emailAddresses[0]);
+            mail.Operation = DirectoryAttributeOperation.Replace;
+
+            DirectoryAttributeModification proxies = new DirectoryAttributeModification();
+            proxies.Name = LDAP_ATTR_EXCH_PROXY_ADDR;
+            for (int i = 0; i < emailAddresses.Length; ++i)
+                proxies.Add((i == 0 ? "SMTP:" : "smtp:") + emailAddresses[i]);
+            proxies.Operation = DirectoryAttributeOperation.Replace;
+
+            ModifyResponse response = (ModifyResponse)_ldapConnection.SendRequest(new ModifyRequest(userDistinguished, mail, proxies));
+            return response.ResultCode == ResultCode.Success;
         }
 
         protected String EnsureDistinguished(String ldapPath)

@@ -335,7 +335,10 @@ namespace WorkflowTools.Activities
 
                     // Single addresses go through SyncAddress, which keeps the message's current
                     // value when the property is null or empty.
-                    msg.ReplyTo = SyncAddress(msg.ReplyTo, ReplyTo);
+                    // Mono's ReplyTo setter refuses null; an empty ReplyTo keeps the message's
+                    // value either way.
+                    if (!String.IsNullOrEmpty(ReplyTo))
+                        msg.ReplyTo = SyncAddress(msg.ReplyTo, ReplyTo);
                     msg.Sender = SyncAddress(msg.Sender, Sender);
                     msg.From = SyncAddress(msg.From, From);
                     msg.Body = Body;

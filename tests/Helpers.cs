@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices.Protocols;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using NovellLdap = Novell.Directory.Ldap;
+
+namespace Tests
+{
+    /// <summary>The directory server that scripts/directory.sh starts, as Workflow1 and CreateUser name it.</summary>
+    static class Directory
+    {
+        public const string Server = "dc01.example:636", Admin = "DEMO\\Administrator", AdminPassword = "<admin-password>";
+        public const string Users = "CN=Users,DC=demo,DC=prirevo,DC=com";
+
+        public static string NewName(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
+
+        public static NovellLdap.LdapEntry Read(string dn)
+        {
+            Mono.Security.Interface.MonoTlsSettings.DefaultSettings.RemoteCertificateValidationCallback = (h, c, ch, e) => true;
+            NovellLdap.LdapConnection connection = new NovellLdap.LdapConnection { SecureSocketLayer = true };
+            connection.Connect("dc01.example", 636);
+            connection.Bind(Admin, AdminPassword);
+            try { return connection.Read(dn); }
+            finally { connection.Disconnect(); }
+        }
+
+        public static string AddGroup(string name)
+        {
+            using (LdapConnection connection = new LdapConnection(new LdapDirectoryIdentifier(Server), new NetworkCredential("Administrator", AdminPassword, "DEMO"), AuthType.Basic))
+            {
+                connection.Bind();
+                string dn = "CN=" + name + "," + Users;
+                connection.SendRequest(new AddRequest(dn, new DirectoryAttribute("objectClass", "group"), new DirectoryAttribute("sAMAccountName", name)));
+                return dn;
+            }
+        }
+    }
+
+    /// <summary>A one-message-at-a-time SMTP listener on 127.0.0.1 that keeps what it is sent.</summary>
+    sealed class SmtpListener : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        public readonly List<string> Recipients = new List<string>();
+        public readonly List<string> Messages = new List<string>();
+
+        public SmtpListener()
+        {
+            listener.Start();
+            Task.Run(() => Serve());
+        }
+
+        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+        void Serve()
+        {
+            try
+            {
+                while (true)
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (StreamReader reader = new StreamReader(client.GetStream()))
+                    using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        writer.WriteLine("220 localhost");
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            string verb = line.Length < 4 ? line : line.Substring(0, 4).ToUpperInvariant();
+                            if (verb == "RCPT") lock (Recipients) Recipients.Add(line.Substring(line.IndexOf('<') + 1).TrimEnd('>'));
+                            if (verb == "QUIT") { writer.WriteLine("221 bye"); break; }
+                            if (verb != "DATA") { writer.WriteLine("250 ok"); continue; }
+                            writer.WriteLine("354 go on");
+                            List<string> data = new List<string>();
+                            while ((line = reader.ReadLine()) != ".") data.Add(line);
+                            lock (Messages) Messages.Add(string.Join("\n", data));
+                            writer.WriteLine("250 queued");
+                        }
+                    }
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
+        }
+
+        public void Dispose() { listener.Stop(); }
+    }
+}
