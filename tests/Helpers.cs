@@ -86,3 +86,66 @@ namespace Tests
         public void Dispose() { listener.Stop(); }
     }
 }
+
+namespace Tests
+{
+    using System.Text;
+    using System.Web;
+    using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Workflow;
+
+    /// <summary>A new in-memory site with a form library of new-hire forms, a task list, a history list, a user and Workflow1's template.</summary>
+    sealed class NewHireSite
+    {
+        public static readonly Guid TemplateId = new Guid("0c4e8f4e-7b8a-4f36-9d0e-3f1f5a0c2b11");
+        public readonly SPWeb Web;
+        public readonly SPList Forms, Tasks, History;
+
+        public NewHireSite()
+        {
+            Web = new SPSite("http://sp" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example").OpenWeb();
+            Forms = Web.Lists[Web.Lists.Add("New Hires", "New-hire forms", SPListTemplateType.XMLForm)];
+            foreach (string field in new[] { "First Name", "Middle Name", "Last Name" })
+                Forms.Fields.Add(field, SPFieldType.Text, false);
+            Tasks = Web.Lists[Web.Lists.Add("Tasks", "Tasks", SPListTemplateType.Tasks)];
+            History = Web.Lists[Web.Lists.Add("Workflow History", "History", SPListTemplateType.WorkflowHistory)];
+            Web.AllUsers.Add("DEMO\\SharePoint", "sharepoint@demo.prirevo.com", "SharePoint", "");
+            Web.WorkflowTemplates.Add(new SPWorkflowTemplate(TemplateId, "New Hire", typeof(NorteTor.Workflow1)));
+        }
+
+        public SPListItem AddForm(string title, string first, string middle, string last, string form = "<my:myFields xmlns:my=\"http://schemas.microsoft.com/office/infopath/2003/myXSD\" my:LoginAccountName=\"\" my:EmailAddress=\"\"/>")
+        {
+            SPListItem item = Forms.RootFolder.Files.Add(title + ".xml", Encoding.UTF8.GetBytes(form)).Item;
+            item["Title"] = title;
+            item["First Name"] = first;
+            item["Middle Name"] = middle;
+            item["Last Name"] = last;
+            item.Update();
+            return item;
+        }
+
+        public SPWorkflowAssociation Associate(string data)
+        {
+            SPWorkflowAssociation association = SPWorkflowAssociation.CreateListContentTypeAssociation(Web.WorkflowTemplates[TemplateId], "New Hire", Tasks, History);
+            association.AssociationData = data;
+            return Forms.AddWorkflowAssociation(association);
+        }
+
+        /// <summary>Makes a request to the site the current one, as a page of the site sees it.</summary>
+        public void Request(string pathAndQuery)
+        {
+            string[] parts = pathAndQuery.Split(new[] { '?' }, 2);
+            HttpContext.Current = new HttpContext(new HttpRequest("", Web.Url + parts[0], parts.Length > 1 ? parts[1] : ""), new HttpResponse(new StringWriter()));
+        }
+    }
+
+    /// <summary>Collects what is written to standard output while it lives.</summary>
+    sealed class Output : IDisposable
+    {
+        readonly TextWriter original = Console.Out;
+        readonly StringWriter captured = new StringWriter();
+        public Output() { Console.SetOut(captured); }
+        public string Text { get { return captured.ToString(); } }
+        public void Dispose() { Console.SetOut(original); }
+    }
+}
