@@ -104,5 +104,13 @@ namespace Microsoft.SharePoint.WebPartPages
         public string FriendlyName { get; private set; }
     }
 
-    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart { }
+    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        /// <summary>Mono's WebPart leaves Direction unimplemented; a web part has none of its own.</summary>
+        public override System.Web.UI.WebControls.ContentDirection Direction
+        {
+            get { return System.Web.UI.WebControls.ContentDirection.NotSet; }
+            set { }
+        }
+    }
 }

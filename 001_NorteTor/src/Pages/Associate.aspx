@@ -1,0 +1,6 @@
+<%@ Page Language="C#" Inherits="NorteTor.Pages.Associate, NorteTor" %>
+<html><head><title>New hire workflow</title></head>
+<body><form id="form1" runat="server">
+<p>Send new-hire mail to: <asp:TextBox ID="txtEmailDestination" runat="server" /></p>
+<asp:Button ID="btnAssociate" runat="server" Text="Associate" OnClick="btnAssociate_Click" />
+</form></body></html>

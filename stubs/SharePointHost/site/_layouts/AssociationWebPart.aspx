@@ -1,0 +1,4 @@
+<%@ Page Language="C#" %>
+<%@ Register TagPrefix="host" Namespace="SharePointHost" Assembly="SharePointHost" %>
+<html><head><title>Add a workflow (web part)</title></head>
+<body><form id="form1" runat="server"><host:NewHireAssociationWebPart ID="associate" runat="server" /></form></body></html>
