@@ -13,7 +13,7 @@ namespace Tests
     /// <summary>The new-hire flow over HTTP against the site that scripts/site.sh starts, as a browser walks it.</summary>
     public class SiteTests
     {
-        const string Site = "http://127.0.0.1:8080";
+        static readonly string Site = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("NORTETOR_PORT") ?? "8080");
         readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(Site), Timeout = TimeSpan.FromMinutes(3) };
 
         string Get(string path)
@@ -73,10 +73,10 @@ namespace Tests
             Assert.Contains("hr@demo.prirevo.com", Get("/_layouts/WrkSetng.aspx?List=%7B" + list + "%7D"));
             Assert.Contains("value=\"hr@demo.prirevo.com\"", Post(associate, host).Content.ReadAsStringAsync().Result);
 
-            // 2. Starting on the first form: a foreign Source goes to the web, a second start to the error page.
+            // 2. Starting on the first form goes back to Source, a second start to the error page.
             home = Get("/");
-            string start = Link(home, "StartWorkflow", 0).Replace("Source=/", "Source=http://elsewhere.example/");
-            Assert.Equal(Site, Location(PostBack(start, Get(start), "Start")));
+            string start = Link(home, "StartWorkflow", 0);
+            Assert.Equal("/", Location(PostBack(start, Get(start), "Start")));
             HttpResponseMessage response = PostBack(start, Get(start), "Start");
             Assert.StartsWith("/_layouts/Error.aspx?ErrorText=", Location(response));
             Assert.Contains("already running", Get(response.Headers.Location.OriginalString));
@@ -100,6 +100,10 @@ namespace Tests
                 Assert.NotNull(ldap.FindUser(Directory.Users, login));
             string log = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.run/site.log"));
             Assert.Contains("mail sent: to 'hr@demo.prirevo.com' subject 'Final Email'", log);
+
+            // Once the run has ended it starts again; a Source on another host goes to the web instead.
+            start = start.Replace("Source=/", "Source=http://elsewhere.example/");
+            Assert.Equal(Site, Location(PostBack(start, Get(start), "Start")));
 
             page = Get("/_layouts/NorteTor/TaskEdit.aspx?Source=/");
             Assert.DoesNotContain("value=\"Ann\"", page);
