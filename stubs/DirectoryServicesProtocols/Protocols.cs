@@ -119,7 +119,6 @@ namespace System.DirectoryServices.Protocols
     public class DirectoryResponse
     {
         public ResultCode ResultCode { get; internal set; }
-        public string ErrorMessage { get; internal set; }
     }
 
     public class AddResponse : DirectoryResponse { }
@@ -203,7 +202,6 @@ namespace System.DirectoryServices.Protocols
             catch (LdapException ex)
             {
                 response.ResultCode = (ResultCode)ex.ResultCode;
-                response.ErrorMessage = ex.LdapErrorMessage;
             }
             return response;
         }

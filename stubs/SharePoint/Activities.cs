@@ -138,7 +138,6 @@ namespace Microsoft.SharePoint.WorkflowActions
             task["GUID"] = TaskId;
             task["Title"] = TaskProperties.Title;
             task["AssignedTo"] = TaskProperties.AssignedTo;
-            task["Body"] = TaskProperties.Description;
             foreach (DictionaryEntry entry in TaskProperties.ExtendedProperties)
             {
                 if (entry.Key is Guid) task[(Guid)entry.Key] = entry.Value;

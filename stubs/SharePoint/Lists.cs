@@ -60,7 +60,6 @@ namespace Microsoft.SharePoint
         {
             ID = Guid.NewGuid();
             Title = title;
-            Description = description;
             BaseTemplate = templateType;
             ParentWeb = web;
             RootFolder = new SPFolder(web, (templateType == SPListTemplateType.DocumentLibrary || templateType == SPListTemplateType.XMLForm ? "" : "Lists/") + title, true, this);
@@ -73,7 +72,6 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
-        public string Description { get; set; }
         public SPListTemplateType BaseTemplate { get; private set; }
         public SPWeb ParentWeb { get; private set; }
         public SPFolder RootFolder { get; private set; }
@@ -114,7 +112,7 @@ namespace Microsoft.SharePoint
         public string LookupList { get; private set; }
     }
 
-    public class SPFieldCollection : IEnumerable
+    public class SPFieldCollection
     {
         readonly List<SPField> fields = new List<SPField>();
 
@@ -144,8 +142,6 @@ namespace Microsoft.SharePoint
             fields.Add(field);
             return field.InternalName;
         }
-
-        public IEnumerator GetEnumerator() { return fields.GetEnumerator(); }
     }
 
     public class SPListItem
@@ -370,7 +366,6 @@ namespace Microsoft.SharePoint
 
         public SPListItem Item { get; private set; }
         public string ServerRelativeUrl { get; private set; }
-        public string Name { get { return ServerRelativeUrl.Substring(ServerRelativeUrl.LastIndexOf('/') + 1); } }
 
         public Stream OpenBinaryStream() { return new MemoryStream(content, false); }
         public Stream OpenBinaryStream(SPOpenBinaryOptions openOptions) { return OpenBinaryStream(); }

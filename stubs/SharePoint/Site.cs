@@ -21,9 +21,7 @@ namespace Microsoft.SharePoint
 
     public class SPException : Exception
     {
-        public SPException() { }
         public SPException(string message) : base(message) { }
-        public SPException(string message, Exception innerException) : base(message, innerException) { }
         /// <summary>Stand-in only: SharePoint sets the code itself.</summary>
         public SPException(string message, int errorCode) : base(message) { HResult = errorCode; }
         public int ErrorCode { get { return HResult; } }
@@ -54,7 +52,6 @@ namespace Microsoft.SharePoint
 
         public string Url { get { return web.Url; } }
         public bool AllowUnsafeUpdates { get; set; }
-        public SPWeb RootWeb { get { return web; } }
         public SPWeb OpenWeb() { return web; }
         public SPWorkflowManager WorkflowManager { get { return new SPWorkflowManager(); } }
         public SPWebApplication WebApplication { get { return new SPWebApplication(web.Url); } }
@@ -79,7 +76,6 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
         public string ServerRelativeUrl { get { return new Uri(Url).AbsolutePath.TrimEnd('/'); } }
         public bool AllowUnsafeUpdates { get; set; }
-        public SPSite Site { get { return new SPSite(Url); } }
         public SPListCollection Lists { get; private set; }
         public SPContentTypeCollection ContentTypes { get; private set; }
         public SPWorkflowTemplateCollection WorkflowTemplates { get; private set; }
@@ -155,7 +151,6 @@ namespace Microsoft.SharePoint
         public string LoginName { get; private set; }
         public string Email { get; private set; }
         public string Name { get; private set; }
-        public override string ToString() { return ID + ";#" + Name; }
     }
 
     public class SPUserCollection : IEnumerable
@@ -173,8 +168,6 @@ namespace Microsoft.SharePoint
                 return user;
             }
         }
-
-        public int Count { get { return users.Count; } }
 
         public void Add(string loginName, string email, string name, string notes)
         {
@@ -208,7 +201,7 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>The site's content types: Item (0x01) and Document (0x0101).</summary>
-    public class SPContentTypeCollection : IEnumerable
+    public class SPContentTypeCollection
     {
         readonly List<SPContentType> types = new List<SPContentType>
         {
@@ -217,7 +210,6 @@ namespace Microsoft.SharePoint
         };
 
         public SPContentType this[SPContentTypeId id] { get { return types.FirstOrDefault(t => t.Id.Equals(id)); } }
-        public IEnumerator GetEnumerator() { return types.GetEnumerator(); }
     }
 }
 

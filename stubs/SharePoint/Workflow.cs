@@ -21,20 +21,18 @@ namespace Microsoft.SharePoint.Workflow
     public class SPWorkflowTemplate
     {
         /// <summary>Stand-in only: SharePoint reads templates from installed features.</summary>
-        public SPWorkflowTemplate(Guid id, string name, Type workflowType) { Id = id; Name = name; WorkflowType = workflowType; }
+        public SPWorkflowTemplate(Guid id, string name, Type workflowType) { Id = id; WorkflowType = workflowType; }
         public Guid Id { get; private set; }
-        public string Name { get; private set; }
         internal Type WorkflowType { get; private set; }
     }
 
-    public class SPWorkflowTemplateCollection : IEnumerable
+    public class SPWorkflowTemplateCollection
     {
         readonly List<SPWorkflowTemplate> templates = new List<SPWorkflowTemplate>();
         public SPWorkflowTemplate this[Guid id] { get { return templates.FirstOrDefault(t => t.Id == id); } }
 
         /// <summary>Stand-in only: registers a template by id with its workflow class.</summary>
         public void Add(SPWorkflowTemplate template) { templates.Add(template); }
-        public IEnumerator GetEnumerator() { return templates.GetEnumerator(); }
     }
 
     public class SPWorkflowAssociation
@@ -133,7 +131,6 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowTaskProperties() { ExtendedProperties = new Hashtable(); }
         public string Title { get; set; }
         public string AssignedTo { get; set; }
-        public string Description { get; set; }
         public Hashtable ExtendedProperties { get; set; }
         public int TaskItemId { get; set; }
     }

@@ -17,9 +17,6 @@ namespace System.Workflow.ComponentModel
 
     public sealed class DependencyProperty
     {
-        public string Name { get; private set; }
-        public Type PropertyType { get; private set; }
-        public Type OwnerType { get; private set; }
         public PropertyMetadata DefaultMetadata { get; private set; }
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType)
@@ -30,8 +27,7 @@ namespace System.Workflow.ComponentModel
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
         {
             object zero = propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null;
-            return new DependencyProperty { Name = name, PropertyType = propertyType, OwnerType = ownerType,
-                DefaultMetadata = defaultMetadata ?? new PropertyMetadata(zero) };
+            return new DependencyProperty { DefaultMetadata = defaultMetadata ?? new PropertyMetadata(zero) };
         }
     }
 
@@ -118,8 +114,7 @@ namespace System.Workflow.ComponentModel
 
     public sealed class ActivityExecutionContext
     {
-        internal ActivityExecutionContext(Activity activity) { Activity = activity; }
-        public Activity Activity { get; private set; }
+        internal ActivityExecutionContext() { }
     }
 
     public class Activity : DependencyObject
@@ -209,10 +204,8 @@ namespace System.Workflow.ComponentModel.Compiler
 
     public class ValidationError
     {
-        public ValidationError(string errorText, int errorNumber) { ErrorText = errorText; ErrorNumber = errorNumber; }
+        public ValidationError(string errorText, int errorNumber) { ErrorText = errorText; }
         public string ErrorText { get; private set; }
-        public int ErrorNumber { get; private set; }
-        public override string ToString() { return ErrorText; }
     }
 
     public sealed class ValidationErrorCollection : Collection<ValidationError>

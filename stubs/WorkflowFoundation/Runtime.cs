@@ -74,10 +74,8 @@ namespace System.Workflow.Runtime
 
     public interface IPendingWork { }
 
-    public class WorkflowRuntime : IDisposable
+    public class WorkflowRuntime
     {
-        readonly Dictionary<Guid, WorkflowInstance> instances = new Dictionary<Guid, WorkflowInstance>();
-
         public event EventHandler<WorkflowEventArgs> WorkflowIdled;
         public event EventHandler<WorkflowEventArgs> WorkflowCompleted;
         public event EventHandler<WorkflowTerminatedEventArgs> WorkflowTerminated;
@@ -100,9 +98,7 @@ namespace System.Workflow.Runtime
             if (errors.Count > 0)
                 throw new WorkflowValidationFailedException("The workflow failed validation: " + string.Join("; ", errors.Select(e => e.ErrorText)), errors);
 
-            WorkflowInstance instance = new WorkflowInstance(this, Guid.NewGuid(), root);
-            instances[instance.InstanceId] = instance;
-            return instance;
+            return new WorkflowInstance(this, Guid.NewGuid(), root);
         }
 
         static void Validate(Activity activity, ValidationManager manager, ValidationErrorCollection errors)
@@ -119,11 +115,6 @@ namespace System.Workflow.Runtime
                     Validate(child, manager, errors);
         }
 
-        public WorkflowInstance GetWorkflow(Guid instanceId)
-        {
-            return instances[instanceId];
-        }
-
         internal void OnIdled(WorkflowInstance instance)
         {
             if (WorkflowIdled != null) WorkflowIdled(this, new WorkflowEventArgs(instance));
@@ -131,12 +122,9 @@ namespace System.Workflow.Runtime
 
         internal void OnClosed(WorkflowInstance instance, Exception exception)
         {
-            instances.Remove(instance.InstanceId);
             if (exception == null && WorkflowCompleted != null) WorkflowCompleted(this, new WorkflowEventArgs(instance));
             if (exception != null && WorkflowTerminated != null) WorkflowTerminated(this, new WorkflowTerminatedEventArgs(instance, exception));
         }
-
-        public void Dispose() { }
     }
 
     public sealed class WorkflowInstance
@@ -201,7 +189,7 @@ namespace System.Workflow.Runtime
                 }
                 try
                 {
-                    if (child.Execute(new ActivityExecutionContext(child)) == ActivityExecutionStatus.Executing)
+                    if (child.Execute(new ActivityExecutionContext()) == ActivityExecutionStatus.Executing)
                     {
                         waiting = child as HandleExternalEventActivity;
                         if (waiting == null)
