@@ -39,13 +39,8 @@ namespace Microsoft.SharePoint.WorkflowActions
         protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
         {
             RaiseEvent(MethodInvokingEvent, this, EventArgs.Empty);
-            Run(PropertiesOf(this));
+            Run(SharePointSequentialWorkflowActivity.PropertiesOf(this));
             return ActivityExecutionStatus.Closed;
-        }
-
-        internal static SPWorkflowActivationProperties PropertiesOf(Activity activity)
-        {
-            return SharePointSequentialWorkflowActivity.PropertiesOf(activity);
         }
 
         internal abstract void Run(SPWorkflowActivationProperties properties);
@@ -66,7 +61,7 @@ namespace Microsoft.SharePoint.WorkflowActions
         /// <summary>The activation has already happened when the workflow runs: hands its properties on at once.</summary>
         protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
         {
-            SPWorkflowActivationProperties properties = SPMethodActivity.PropertiesOf(this);
+            SPWorkflowActivationProperties properties = SharePointSequentialWorkflowActivity.PropertiesOf(this);
             WorkflowProperties = properties;
             WorkflowId = properties.WorkflowId;
             RaiseEvent(InvokedEvent, this, new ExternalDataEventArgs(properties.WorkflowId));
@@ -193,13 +188,13 @@ namespace Microsoft.SharePoint.WorkflowActions
 
         protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
         {
-            SPMethodActivity.PropertiesOf(this).Workflow.WaitingTaskId = TaskId;
+            SharePointSequentialWorkflowActivity.PropertiesOf(this).Workflow.WaitingTaskId = TaskId;
             return base.Execute(executionContext);
         }
 
         protected override void OnInvoked(EventArgs e)
         {
-            SPListItem task = Find(SPMethodActivity.PropertiesOf(this), TaskId);
+            SPListItem task = Find(SharePointSequentialWorkflowActivity.PropertiesOf(this), TaskId);
             SPWorkflowTaskProperties after = new SPWorkflowTaskProperties { TaskItemId = task.ID, Title = task.Title, AssignedTo = (string)task["AssignedTo"] };
             foreach (var value in task.Values)
                 after.ExtendedProperties[value.Key] = value.Value;
