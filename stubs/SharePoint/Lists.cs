@@ -32,8 +32,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public int Count { get { return lists.Count; } }
-
         /// <summary>Adds a list (a library keeps its files under /title, other lists under /Lists/title) and returns its id.</summary>
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
