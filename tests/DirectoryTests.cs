@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using NorteTor;
 using Xunit;
 
@@ -60,6 +62,27 @@ namespace Tests
                 Assert.Null(ldap.FindUser(Directory.Users, prefix + "*"));
                 Assert.Null(ldap.FindGroup(Directory.Users, "Domain*"));
                 Assert.NotNull(ldap.FindGroup(Directory.Users, "Domain Users"));
+            }
+        }
+
+        [Fact]
+        public void ConnectionsOpenedAndDisposedInALoopLeaveTheProcessRunning()
+        {
+            // The test host outlives an exception that ends one of its threads (its config keeps the legacy
+            // policy); the site does not. So the loop runs in Mono's C# shell, which ends as the site would.
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            ProcessStartInfo start = new ProcessStartInfo("csharp", string.Format("-r:\"{0}\" -r:\"{1}\"",
+                Path.Combine(bin, "NorteTor.dll"), Path.Combine(bin, "DirectoryServicesProtocols.dll")))
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process shell = Process.Start(start))
+            {
+                shell.StandardInput.WriteLine("for (int i = 0; i < 50; i++) using (var ldap = new NorteTor.LDAP(\"{0}\", @\"{1}\", \"{2}\")) ldap.FindUser(\"{3}\", \"Administrator\");",
+                    Directory.Server, Directory.Admin, Directory.AdminPassword, Directory.Users);
+                shell.StandardInput.WriteLine("System.Threading.Thread.Sleep(500); Console.WriteLine(\"still running\");");
+                shell.StandardInput.Close();
+                Assert.Equal("still running", shell.StandardOutput.ReadToEnd().Trim());
+                shell.WaitForExit();
+                Assert.Equal(0, shell.ExitCode);
             }
         }
 

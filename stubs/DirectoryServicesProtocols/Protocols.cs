@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Novell.Directory.Ldap;
 using NovellLdap = Novell.Directory.Ldap;
 
@@ -218,10 +219,18 @@ namespace System.DirectoryServices.Protocols
             return response;
         }
 
+        /// <summary>
+        /// Sends the unbind and lets the server close the connection. Novell's Disconnect closes the
+        /// TLS stream under its reader thread's blocked read; Mono's SslStream then throws an
+        /// AggregateException there, which the reader does not catch, and that ends the process.
+        /// The server's close gives the reader a clean end of stream, and it shuts the connection itself.
+        /// </summary>
         public override void Dispose()
         {
-            if (connection != null && connection.Connected)
-                connection.Disconnect();
+            if (connection == null || !connection.Connected)
+                return;
+            connection.SendRequest(new LdapUnbindRequest(null), null);
+            SpinWait.SpinUntil(() => !connection.Connected, 10000);
         }
     }
 }
