@@ -41,6 +41,15 @@ namespace Tests
             Assert.Equal(6, standard.Holidays.Count);
             Assert.False(standard.IsWorkingDay(new DateTime(2015, 7, 3).AddDays(3)));
             Assert.True(standard.IsWorkingDay(new DateTime(2015, 7, 7)));
+
+            // Every holiday of the All schedule: Lincoln's Birthday on 12 February, Flag Day (a Sunday) and
+            // Halloween (a Saturday, after Election Day takes Monday 2 November) moved on.
+            Calendar all = new Calendar(2026, 2026, (Calendar.USHolidays)Calendar.HolidaySchedules.All, MondayToFriday);
+            Assert.Equal(23, all.Holidays.Count);
+            Assert.Equal("Lincoln's Birthday", all.Holidays[new DateTime(2026, 2, 12)]);
+            Assert.Equal("Groundhog Day", all.Holidays[new DateTime(2026, 2, 2)]);
+            Assert.Equal("Flag Day", all.Holidays[new DateTime(2026, 6, 15)]);
+            Assert.Equal("Halloween", all.Holidays[new DateTime(2026, 11, 3)]);
         }
 
         [Fact]

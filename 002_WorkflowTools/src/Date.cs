@@ -365,7 +365,7 @@ namespace WorkflowTools
             }
             if ((holidays & (int) USHolidays.LincolnsBirthday) != 0)
             {
-                AddNextDate(dates, new DateTime(year, 2, 14), workDays, "Lincoln's Birthday");
+                AddNextDate(dates, new DateTime(year, 2, 12), workDays, "Lincoln's Birthday");
             }
             if ((holidays & (int) USHolidays.WashingtonsBirthday) != 0)
             {
@@ -382,6 +382,18 @@ namespace WorkflowTools
             if ((holidays & (int) USHolidays.ElectionDay) != 0)
             {
                 AddNextDate(dates, new DateTime(year, 11, 2), workDays, "Election Day");
+            }
+            if ((holidays & (int) USHolidays.GroundhogDay) != 0)
+            {
+                AddNextDate(dates, new DateTime(year, 2, 2), workDays, "Groundhog Day");
+            }
+            if ((holidays & (int) USHolidays.FlagDay) != 0)
+            {
+                AddNextDate(dates, new DateTime(year, 6, 14), workDays, "Flag Day");
+            }
+            if ((holidays & (int) USHolidays.Halloween) != 0)
+            {
+                AddNextDate(dates, new DateTime(year, 10, 31), workDays, "Halloween");
             }
         }
 
