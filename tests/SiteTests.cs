@@ -58,6 +58,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AnUnknownTemplateGoesToTheErrorPage()
+        {
+            string list = Regex.Match(Get("/"), "Associate.aspx\\?List=([^']*)'").Groups[1].Value;
+            string query = "?List=" + list + "&ID=1&TemplateId=11111111-2222-3333-4444-555555555555&Source=/";
+            string message = new ArgumentNullException("association").Message;
+            foreach (string[] page in new[] { new[] { "/_layouts/StartWorkflow.aspx", "Start" }, new[] { "/_layouts/StartWebPart.aspx", "Go" } })
+            {
+                HttpResponseMessage response = PostBack(page[0] + query, Get(page[0] + query), page[1]);
+                Assert.Equal("/_layouts/Error.aspx?ErrorText=" + message, Location(response));
+                Assert.Contains(HttpUtility.HtmlEncode(message), Get(response.Headers.Location.OriginalString));
+            }
+        }
+
+        [Fact]
         public void NewHireFlow()
         {
             string home = Get("/"), login = Directory.NewName("nh"), deferred = Directory.NewName("nh");

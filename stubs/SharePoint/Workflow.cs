@@ -161,6 +161,7 @@ namespace Microsoft.SharePoint.Workflow
         /// </summary>
         public SPWorkflow StartWorkflow(SPListItem item, SPWorkflowAssociation association, string eventData)
         {
+            if (association == null) throw new ArgumentNullException("association");
             if (item.Workflows.Any(w => w.AssociationId == association.Id && !w.IsCompleted))
                 throw new SPException("This workflow is already running on the item.", -2130575205);
 

@@ -1,3 +1,4 @@
+<%-- Stand-in for SharePoint's own workflow-settings page: lists a list's or content type's workflow associations. --%>
 <%@ Page Language="C#" %>
 <%@ Import Namespace="Microsoft.SharePoint" %>
 <%@ Import Namespace="Microsoft.SharePoint.Workflow" %>
