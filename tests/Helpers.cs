@@ -24,7 +24,7 @@ namespace Tests
             connection.Connect("dc01.example", 636);
             connection.Bind(Admin, AdminPassword);
             try { return connection.Read(dn); }
-            finally { connection.Disconnect(); }
+            finally { connection.SendRequest(new NovellLdap.LdapUnbindRequest(null), null); } // the server closes it: see LdapConnection.Dispose
         }
 
         public static string AddGroup(string name)
