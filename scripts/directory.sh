@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # directory.sh start|stop - Samba's AD DC on loopback, as the directory server that the code names:
-# realm demo.prirevo.com / DEMO (Workflow1's OU), admin DEMO\Administrator with CreateUser's
-# password, LDAPS on 636, and dc01.example (Workflow1's server) pointed at 127.0.0.1 in /etc/hosts.
+# realm demo.prirevo.com / DEMO (Workflow1's OU), admin DEMO\Administrator with the AdminPassword
+# of the site's web.config, LDAPS on 636, and dc01.example (Workflow1's server) pointed at 127.0.0.1 in /etc/hosts.
 set -euo pipefail
 D="$(cd "$(dirname "$0")/.." && pwd)/.run/samba"
 ADMIN_PW='<admin-password>'

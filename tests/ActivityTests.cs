@@ -153,8 +153,20 @@ namespace Tests
             using (LDAP ldap = new LDAP(Directory.Server, Directory.Admin, Directory.AdminPassword))
                 Assert.Equal("cn=" + name + "," + Directory.Users, ldap.FindUser(Directory.Users, name), StringComparer.OrdinalIgnoreCase);
             Assert.Equal("New Hire", Directory.Read("cn=" + name + "," + Directory.Users).getAttribute("displayName").StringValue);
-            // The default password is the one the activity gives the account.
-            new LDAP(Directory.Server, "DEMO\\" + name, "<default-password>").Dispose();
+            // The default password is the one the settings give the activity.
+            new LDAP(Directory.Server, "DEMO\\" + name, Directory.DefaultPassword).Dispose();
+
+            // Groups are found anywhere in the domain, and an account may have no e-mail.
+            string other = Directory.NewName("nh"), group = Directory.NewName("grp");
+            string groupDn = Directory.AddGroup(group, "CN=Computers,DC=demo,DC=prirevo,DC=com");
+            Run(create =>
+            {
+                create.Server = Directory.Server;
+                create.OU = Directory.Users;
+                create.UserName = other;
+                create.Groups = new[] { group };
+            }, events);
+            Assert.Contains("cn=" + other + "," + Directory.Users, Directory.Read(groupDn).getAttribute("member").StringValueArray, StringComparer.OrdinalIgnoreCase);
         }
 
         [Fact]
@@ -176,6 +188,20 @@ namespace Tests
                 create.UserName = Directory.NewName("nh");
             }, events));
             Assert.Equal(new[] { "invoking" }, events);
+
+            // The admin password is the settings' own.
+            string name = Directory.NewName("nh");
+            Settings.DefaultInstance["AdminPassword"] = "wrong";
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => Run(create =>
+                {
+                    create.Server = Directory.Server;
+                    create.OU = Directory.Users;
+                    create.UserName = name;
+                }, events));
+            }
+            finally { Settings.DefaultInstance["AdminPassword"] = Directory.AdminPassword; }
         }
     }
 }

@@ -12,8 +12,15 @@ namespace Tests
     /// <summary>The directory server that scripts/directory.sh starts, as Workflow1 and CreateUser name it.</summary>
     static class Directory
     {
-        public const string Server = "dc01.example:636", Admin = "DEMO\\Administrator", AdminPassword = "<admin-password>";
+        public const string Server = "dc01.example:636", Admin = "DEMO\\Administrator", AdminPassword = "<admin-password>", DefaultPassword = "Welcome-1";
         public const string Users = "CN=Users,DC=demo,DC=prirevo,DC=com";
+
+        /// <summary>NorteTor's settings, which the site has from its web.config: the test host reads no such file.</summary>
+        static Directory()
+        {
+            NorteTor.Settings.DefaultInstance["AdminPassword"] = AdminPassword;
+            NorteTor.Settings.DefaultInstance["DefaultPassword"] = DefaultPassword;
+        }
 
         public static string NewName(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
@@ -27,12 +34,12 @@ namespace Tests
             finally { connection.SendRequest(new NovellLdap.LdapUnbindRequest(null), null); } // the server closes it: see LdapConnection.Dispose
         }
 
-        public static string AddGroup(string name)
+        public static string AddGroup(string name, string container = Users)
         {
             using (LdapConnection connection = new LdapConnection(new LdapDirectoryIdentifier(Server), new NetworkCredential("Administrator", AdminPassword, "DEMO"), AuthType.Basic))
             {
                 connection.Bind();
-                string dn = "CN=" + name + "," + Users;
+                string dn = "CN=" + name + "," + container;
                 connection.SendRequest(new AddRequest(dn, new DirectoryAttribute("objectClass", "group"), new DirectoryAttribute("sAMAccountName", name)));
                 return dn;
             }

@@ -122,6 +122,7 @@ namespace Tests
             page = Get("/_layouts/NorteTor/TaskEdit.aspx?Source=/");
             Assert.DoesNotContain("value=\"Ann\"", page);
             Assert.Equal("/", Location(PostBack("/_layouts/NorteTor/TaskEdit.aspx?Source=/", page, "Completed", "txtLoginName", "nobody")));
+            Assert.Equal(Site, Location(PostBack("/_layouts/NorteTor/TaskEdit.aspx", Get("/_layouts/NorteTor/TaskEdit.aspx"), "Deferred")));
 
             // 4. The association web part creates an association, and with GuidAssoc updates it.
             string add = HttpUtility.HtmlDecode(Regex.Match(home, "href='(/_layouts/AssociationWebPart.aspx[^']*)'").Groups[1].Value);

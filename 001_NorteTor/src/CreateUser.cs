@@ -161,10 +161,10 @@ namespace NorteTor
                     && !string.IsNullOrEmpty(OU)
                     && !string.IsNullOrEmpty(UserName))
                 {
-                    using (LDAP ldap = new LDAP(Server, "DEMO\\Administrator", "<admin-password>"))
+                    using (LDAP ldap = new LDAP(Server, "DEMO\\Administrator", Settings.DefaultInstance.AdminPassword))
                     {
                         if (string.IsNullOrEmpty(Password))
-                            Password = "<default-password>";
+                            Password = Settings.DefaultInstance.DefaultPassword;
 
                         if (Groups == null)
                             Groups = new string[] { "Domain Users" };
@@ -182,7 +182,9 @@ namespace NorteTor
                         }
 
 
-                        ldap.CreateUser(OU, OU, UserName, Password, Email, AdsUserFlags.NormalAccount, Groups, attributes);
+                        // Groups are looked up in the whole domain, the DC= part of the OU, not only in the OU.
+                        string domainRoot = OU.Substring(Math.Max(0, OU.IndexOf("DC=", StringComparison.OrdinalIgnoreCase)));
+                        ldap.CreateUser(domainRoot, OU, UserName, Password, Email, AdsUserFlags.NormalAccount, Groups, attributes);
                     }
                 }
 

@@ -82,7 +82,16 @@ namespace NorteTor
                 ldapCredential = new NetworkCredential(adminUser.Substring(adminUser.IndexOf('\\') + 1), adminPassword, adminUser.Substring(0,adminUser.IndexOf('\\')));
 
             _ldapConnection = new LdapConnection(_ldapDirectoryIdentifier, ldapCredential, AuthType.Negotiate);
-            _ldapConnection.Bind();
+            try
+            {
+                _ldapConnection.Bind();
+            }
+            catch
+            {
+                // No caller gets the object to dispose when the constructor throws.
+                _ldapConnection.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -156,8 +165,9 @@ namespace NorteTor
             List<DirectoryAttribute> attributesList = new List<DirectoryAttribute>();
             attributesList.Add(new DirectoryAttribute(LDAP_ATTR_OBJECT_CLASS, LDAP_VALUE_USERCLASS));
             attributesList.Add(new DirectoryAttribute(LDAP_ATTR_ACCOUNT_NAME, name));
-            // userPrincipalName takes the e-mail value as given.
-            attributesList.Add(new DirectoryAttribute(LDAP_ATTR_USER_PRINCIPAL_NAME, email));
+            // userPrincipalName takes the e-mail value as given. Without an e-mail the account has none.
+            if (!string.IsNullOrEmpty(email))
+                attributesList.Add(new DirectoryAttribute(LDAP_ATTR_USER_PRINCIPAL_NAME, email));
             // Flags are written as the decimal string of the enum's integer value.
             attributesList.Add(new DirectoryAttribute(LDAP_ATTR_USER_ACCOUNT_CONTROL, System.Convert.ToString((int)flags)));
             attributesList.Add(new DirectoryAttribute(LDAP_ATTR_PASSWORD, GetPasswordData(password)));

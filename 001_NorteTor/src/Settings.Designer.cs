@@ -17,21 +17,45 @@ namespace NorteTor
                 if ((m_DefaultInstance == null))
                 {
                     System.Threading.Monitor.Enter(m_SyncObject);
-                    if ((m_DefaultInstance == null))
+                    try
                     {
-                        try
+                        if ((m_DefaultInstance == null))
                         {
                             m_DefaultInstance = new Settings();
                         }
-                        finally
-                        {
-                            System.Threading.Monitor.Exit(m_SyncObject);
-                        }
+                    }
+                    finally
+                    {
+                        System.Threading.Monitor.Exit(m_SyncObject);
                     }
                 }
                 return m_DefaultInstance;
             }
         }
         #endregion
+
+        /// <summary>
+        /// The directory administrator's password, from the host's configuration (applicationSettings).
+        /// </summary>
+        [System.Configuration.ApplicationScopedSettingAttribute()]
+        public string AdminPassword
+        {
+            get
+            {
+                return ((string)(this["AdminPassword"]));
+            }
+        }
+
+        /// <summary>
+        /// The password a new account is given when the workflow sets none, from the same place.
+        /// </summary>
+        [System.Configuration.ApplicationScopedSettingAttribute()]
+        public string DefaultPassword
+        {
+            get
+            {
+                return ((string)(this["DefaultPassword"]));
+            }
+        }
     }
 }

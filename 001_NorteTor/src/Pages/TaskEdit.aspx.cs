@@ -61,12 +61,12 @@ namespace NorteTor.Pages
 		{
 			get 
 			{
-				// An explicitly set value wins. A missing Source gives null. A Source on another
-				// host or scheme is replaced by the current web's URL.
+				// An explicitly set value wins. A missing Source, or one on another host or scheme,
+				// is replaced by the current web's URL.
 				if (_returnUrl != null)
 					return _returnUrl;
 				string source = Request.QueryString[QS_RETURNURL];
-				if (source == null || IsLocalUrl(source))
+				if (source != null && IsLocalUrl(source))
 					return source;
 				return SPContext.Current.Web.Url;
  			}
