@@ -77,6 +77,23 @@ namespace Tests
                     "Sender: sender@example.com", "Subject: Welcome", "X-Priority: 1", "X-Hire: 42", "text/plain", "Hello there", "form.txt" })
                     Assert.Contains(part, message);
                 Assert.DoesNotContain("bea@example.com", message);
+
+                // An HTML body goes as HTML alone; an attachment is the whole of its stream, though written just before.
+                MemoryStream written = new MemoryStream();
+                written.Write(Encoding.ASCII.GetBytes("notes"), 0, 5);
+                Mail(smtp.Port, mail =>
+                {
+                    mail.Host = "127.0.0.1";
+                    mail.From = "boss@example.com";
+                    mail.To = "ann@example.com";
+                    mail.Body = "<p>Hello</p>";
+                    mail.IsBodyHtml = true;
+                    mail.Attachments = new List<ActivityAttachment> { new ActivityAttachment(written, "notes.txt") };
+                }).Start();
+                message = smtp.Messages[1];
+                Assert.Contains("text/html", message);
+                Assert.DoesNotContain("text/plain", message);
+                Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("notes")), message);
             }
         }
 

@@ -42,14 +42,15 @@ namespace Tests
             Assert.False(standard.IsWorkingDay(new DateTime(2015, 7, 3).AddDays(3)));
             Assert.True(standard.IsWorkingDay(new DateTime(2015, 7, 7)));
 
-            // Every holiday of the All schedule: Lincoln's Birthday on 12 February, Flag Day (a Sunday) and
-            // Halloween (a Saturday, after Election Day takes Monday 2 November) moved on.
+            // Every holiday of the All schedule: Lincoln's Birthday on 12 February, Election Day on the Tuesday after
+            // the first Monday of November, Flag Day (a Sunday) and Halloween (a Saturday) moved on.
             Calendar all = new Calendar(2026, 2026, (Calendar.USHolidays)Calendar.HolidaySchedules.All, MondayToFriday);
             Assert.Equal(23, all.Holidays.Count);
             Assert.Equal("Lincoln's Birthday", all.Holidays[new DateTime(2026, 2, 12)]);
             Assert.Equal("Groundhog Day", all.Holidays[new DateTime(2026, 2, 2)]);
             Assert.Equal("Flag Day", all.Holidays[new DateTime(2026, 6, 15)]);
-            Assert.Equal("Halloween", all.Holidays[new DateTime(2026, 11, 3)]);
+            Assert.Equal("Election Day", all.Holidays[new DateTime(2026, 11, 3)]);
+            Assert.Equal("Halloween", all.Holidays[new DateTime(2026, 11, 2)]);
         }
 
         [Fact]
@@ -120,7 +121,8 @@ namespace Tests
             Assert.Null(fdf.GetFDFContents());
             fdf.Values["Name"] = "Ann";
             fdf.Values["City"] = "Oslo";
-            Assert.Equal("%FDF-1.2\r\n1 0 obj<</FDF<</F(form.pdf)/UF(form.pdf)/Fields[<</T(Name)/V(Ann)>><</T(City)/V(Oslo)>>]>>>>endobj\r\n"
+            fdf.Values["Note"] = "(a\\b)";
+            Assert.Equal("%FDF-1.2\r\n1 0 obj<</FDF<</F(form.pdf)/UF(form.pdf)/Fields[<</T(Name)/V(Ann)>><</T(City)/V(Oslo)>><</T(Note)/V(\\(a\\\\b\\))>>]>>>>endobj\r\n"
                 + "trailer\r\n<</Root 1 0 R>>\r\n%%EOF\r\n", fdf.GetFDFContents());
         }
     }
@@ -148,6 +150,7 @@ namespace Tests
 
             Dictionary<string, string> dict = new Dictionary<string, string> { { "a&b", "1=2" }, { "c d", "é;#%" } };
             Assert.Equal(dict, Utilities.DeserializeDictionary(Utilities.SerializeDictionary(dict)));
+            Assert.Empty(Utilities.DeserializeDictionary(Utilities.SerializeDictionary(new Dictionary<string, string>())));
 
             Assert.Equal("b.txt", Utilities.ChangeFileName("a.txt", "b"));
             Assert.Equal("b", Utilities.ChangeFileName(".cfg", "b"));

@@ -162,6 +162,13 @@ namespace Tests
             Assert.Same(created, WorkflowTools.Forms.Utilities.GetWorkflowAssociation(site.Web, Guid.Empty, "0x01", Guid.Empty, NewHireSite.TemplateId));
             WorkflowTools.Forms.Utilities.UpdateWorkflowAssocData(created, false, false, true, null, "new", site.Web, Guid.Empty, "0x01");
             Assert.Equal("new", item.WorkflowAssociations[created.Id].AssociationData);
+
+            // With a list and a content type both given, the association is made on the list, where it is looked up.
+            site.Request("/_layouts/AssocWrkfl.aspx");
+            SPWorkflowAssociation both = WorkflowTools.Forms.Utilities.GetCreateWorkflowAssociation(site.Forms.ID, "0x0101", site.Tasks.ID, null,
+                site.History.ID, null, NewHireSite.TemplateId, "New Hire", false, false, true, null, null, Guid.Empty);
+            Assert.Same(both, WorkflowTools.Forms.Utilities.GetCreateWorkflowAssociation(site.Forms.ID, "0x0101", site.Tasks.ID, null,
+                site.History.ID, null, NewHireSite.TemplateId, "New Hire", false, false, true, null, null, Guid.Empty));
         }
 
         [Fact]

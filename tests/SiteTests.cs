@@ -77,7 +77,7 @@ namespace Tests
             string home = Get("/"), login = Directory.NewName("nh"), deferred = Directory.NewName("nh");
             string associate = HttpUtility.HtmlDecode(Regex.Match(home, "action='([^']*Associate.aspx[^']*)'").Value.Split('\'')[1]);
             string list = associate.Split('=')[1];
-            List<KeyValuePair<string, string>> host = Regex.Matches(home, "<input type='hidden' name='([^']*)' value='([^']*)'/>").Cast<Match>()
+            List<KeyValuePair<string, string>> host = Regex.Matches(home, "<input type=.hidden. name=.([^'\"]*). value=.([^'\"]*). ?/>").Cast<Match>()
                 .Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value)).ToList();
 
             // 1. The association form: the e-mail box, then the association, then the stored address.
@@ -86,6 +86,10 @@ namespace Tests
             Assert.Equal(Site + "/_layouts/WrkSetng.aspx?List={" + list + "}", Location(PostBack(associate, page, "Associate", "txtEmailDestination", "hr@demo.prirevo.com")));
             Assert.Contains("hr@demo.prirevo.com", Get("/_layouts/WrkSetng.aspx?List=%7B" + list + "%7D"));
             Assert.Contains("value=\"hr@demo.prirevo.com\"", Post(associate, host).Content.ReadAsStringAsync().Result);
+            // A request without the web's form digest makes no association.
+            string fields = string.Join("&", host.Where(f => f.Key != "__REQUESTDIGEST" && f.Key != "WorkflowName").Select(f => f.Key + "=" + f.Value));
+            client.GetAsync(associate + "&" + fields + "&WorkflowName=Unasked&GuidAssoc=" + Guid.NewGuid()).Result.Dispose();
+            Assert.DoesNotContain("Unasked", Get("/_layouts/WrkSetng.aspx?List=%7B" + list + "%7D"));
 
             // 2. Starting on the first form goes back to Source, a second start to the error page.
             home = Get("/");
@@ -131,6 +135,7 @@ namespace Tests
             string update = add + "&GuidAssoc=" + id;
             Assert.Equal(Site + "/_layouts/WrkSetng.aspx?List={" + list + "}", Location(PostBack(update, Get(update), "Go")));
             Assert.Single(Regex.Matches(Get("/_layouts/WrkSetng.aspx?List=" + list), @"New Hire \(web part\)"));
+            Assert.Contains("association saved: New Hire (web part)", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.run/site.log")));
         }
     }
 }

@@ -52,7 +52,7 @@ namespace WorkflowTools
             int io1 = i1.Value;
             int io2 = i2.Value;
 
-            return (io1 - io2);
+            return io1.CompareTo(io2);
         }
 
         /// <summary>

@@ -381,7 +381,8 @@ namespace WorkflowTools
             }
             if ((holidays & (int) USHolidays.ElectionDay) != 0)
             {
-                AddNextDate(dates, new DateTime(year, 11, 2), workDays, "Election Day");
+                // The Tuesday after the first Monday of November.
+                AddNextDate(dates, GetDayOfMonth(year, 11, DayOfWeek.Monday, 1).AddDays(1.0), workDays, "Election Day");
             }
             if ((holidays & (int) USHolidays.GroundhogDay) != 0)
             {

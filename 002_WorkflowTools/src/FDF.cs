@@ -42,13 +42,13 @@ namespace WorkflowTools
             StringBuilder sb = new StringBuilder();
 
             sb.Append("%FDF-1.2\r\n").Append("1 0 obj<</FDF<<")
-                .Append("/F(").Append(_pdfFile).Append(")")
-                .Append("/UF(").Append(_pdfFile).Append(")")
+                .Append("/F(").Append(Escape(_pdfFile)).Append(")")
+                .Append("/UF(").Append(Escape(_pdfFile)).Append(")")
                 .Append("/Fields[");
 
             foreach (KeyValuePair<String, String> nvp in _values)
             {
-                sb.Append("<</T(").Append(nvp.Key).Append(")/V(").Append(nvp.Value).Append(")>>");
+                sb.Append("<</T(").Append(Escape(nvp.Key)).Append(")/V(").Append(Escape(nvp.Value)).Append(")>>");
             }
 
 
@@ -56,6 +56,15 @@ namespace WorkflowTools
                     .Append("<</Root 1 0 R>>\r\n").Append("%%EOF\r\n");
 
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// A literal string is written between parentheses, so a backslash or parenthesis in it is
+        /// escaped with a backslash: "a (b)" becomes "a \(b\)".
+        /// </summary>
+        protected static String Escape(String value)
+        {
+            return value == null ? null : value.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
         }
     }
 }

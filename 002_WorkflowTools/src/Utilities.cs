@@ -51,10 +51,10 @@ namespace WorkflowTools
                 // Strips the web URL from the front. This assumes the URL passed in begins with
                 // web.Url exactly, or Substring throws.
                 string relativeUrl = fullUrl.Substring(web.Url.Length);
-                // Throws if the URL has no '?' (IndexOf returns -1). The value is never read
-                // afterwards, but the throw still happens.
+                // Everything before the querystring, or all of it when there is none. The value
+                // is never read afterwards.
                 string relativeListUrl = relativeUrl.Substring(0,
-                     relativeUrl.IndexOf('?'));
+                     (relativeUrl + '?').IndexOf('?'));
 
                 // The whole URL, querystring included, goes to GetListFromUrl, not the relative
                 // one worked out above.
@@ -69,12 +69,14 @@ namespace WorkflowTools
             }
             finally
             {
-                if (web != null)
+                // A returned item still needs its web and site, so they stay open for the caller,
+                // who disposes item.ParentList.ParentWeb and its site when done with the item.
+                if (web != null && item == null)
                 {
                     web.Close();
                     web.Dispose();
                 }
-                if (site != null)
+                if (site != null && item == null)
                 {
                     site.Close();
                     site.Dispose();
@@ -468,9 +470,9 @@ namespace WorkflowTools
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
             char[] amp = { '&' };
-            // An empty string yields one empty pair with no '=', so pairs[1] throws. Duplicate
+            // Empty pairs are skipped, so "" (an empty dictionary) gives an empty one. Duplicate
             // keys make Add throw.
-            string[] keyVals = dictString.Split(amp);
+            string[] keyVals = dictString.Split(amp, StringSplitOptions.RemoveEmptyEntries);
             char[] eq = { '=' };
             foreach (string keyVal in keyVals)
             {
@@ -567,7 +569,7 @@ namespace WorkflowTools
             }
 
             myHistoryItem["WorkflowTemplate"] = '{' + assoc.BaseTemplate.Id.ToString() + '}';
-            myHistoryItem["List"] = '{' + myHistoryList.ID.ToString() + '}';
+            myHistoryItem["List"] = '{' + workflowProperties.List.ID.ToString() + '}';
             myHistoryItem["Item"] = workflowProperties.ItemId;
             myHistoryItem["User"] = workflowProperties.OriginatorUser;
             myHistoryItem["Occurred"] = System.DateTime.Now;

@@ -74,6 +74,8 @@ namespace Microsoft.SharePoint
         }
 
         public string Url { get; private set; }
+        /// <summary>A secret of this web's, for the life of the process: what a FormDigest control renders.</summary>
+        internal readonly string FormDigest = Guid.NewGuid().ToString("N");
         public string ServerRelativeUrl { get { return new Uri(Url).AbsolutePath.TrimEnd('/'); } }
         public bool AllowUnsafeUpdates { get; set; }
         public SPListCollection Lists { get; private set; }

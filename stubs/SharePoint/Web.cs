@@ -59,6 +59,13 @@ namespace Microsoft.SharePoint.Utilities
             return true;
         }
 
+        /// <summary>True when the request posts the current web's form digest, as its FormDigest control renders it.</summary>
+        public static bool ValidateFormDigest()
+        {
+            HttpContext context = HttpContext.Current;
+            return context != null && context.Request.Form[Microsoft.SharePoint.WebControls.FormDigest.FieldName] == SPContext.For(context).Web.FormDigest;
+        }
+
         /// <summary>Stands in for the farm's outgoing mail: the message is written to standard output.</summary>
         public static bool SendEmail(SPWeb web, bool fAppendHtmlTag, bool fHtmlEncode, string to, string subject, string htmlBody)
         {
@@ -79,6 +86,21 @@ namespace Microsoft.SharePoint.Utilities
 namespace Microsoft.SharePoint.WebControls
 {
     public class LayoutsPageBase : Page { }
+
+    /// <summary>The hidden field whose value a post carries to show that it comes from a page of this web.</summary>
+    public class FormDigest : Control
+    {
+        internal const string FieldName = "__REQUESTDIGEST";
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.AddAttribute(HtmlTextWriterAttribute.Type, "hidden");
+            writer.AddAttribute(HtmlTextWriterAttribute.Name, FieldName);
+            writer.AddAttribute(HtmlTextWriterAttribute.Value, SPContext.For(HttpContext.Current).Web.FormDigest);
+            writer.RenderBeginTag(HtmlTextWriterTag.Input);
+            writer.RenderEndTag();
+        }
+    }
 
     public class SPControl : Control
     {

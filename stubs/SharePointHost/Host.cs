@@ -1,10 +1,12 @@
 // Stand-in for the SharePoint farm that loads NorteTor: seeds one site collection when the
 // application starts and gives the library's pages and web parts their smallest callers.
 using System;
+using System.IO;
 using System.Text;
 using System.Web;
 using System.Xml;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Workflow;
 using WorkflowTools.WebParts;
 
@@ -38,7 +40,11 @@ namespace SharePointHost
         }
     }
 
-    /// <summary>The site's home: its lists, as links to the pages that work on them.</summary>
+    /// <summary>
+    /// The site's home: its lists, as links to the pages that work on them. The form that opens
+    /// NorteTor's association page posts what SharePoint's add-workflow page would, the web's form
+    /// digest included.
+    /// </summary>
     public class Home : System.Web.UI.Page
     {
         protected override void Render(System.Web.UI.HtmlTextWriter writer)
@@ -51,8 +57,10 @@ namespace SharePointHost
                 if (list.BaseTemplate == SPListTemplateType.Tasks) tasks = list;
                 if (list.BaseTemplate == SPListTemplateType.WorkflowHistory) history = list;
             }
+            StringWriter digest = new StringWriter();
+            new FormDigest().RenderControl(new System.Web.UI.HtmlTextWriter(digest));
             StringBuilder html = new StringBuilder("<html><head><title>New hires</title></head><body><h1>New hires</h1>");
-            html.AppendFormat("<form method='post' action='/_layouts/NorteTor/Associate.aspx?List={0}'>", forms.ID)
+            html.AppendFormat("<form method='post' action='/_layouts/NorteTor/Associate.aspx?List={0}'>{1}", forms.ID, digest)
                 .AppendFormat("<input type='hidden' name='WorkflowDefinition' value='{0}'/><input type='hidden' name='WorkflowName' value='New Hire'/>", Global.NewHireTemplateId)
                 .AppendFormat("<input type='hidden' name='TaskList' value='{0}'/><input type='hidden' name='HistoryList' value='{1}'/>", tasks.ID, history.ID)
                 .Append("<input type='hidden' name='AllowManual' value='ON'/><input type='submit' value='Add a workflow'/></form>")
@@ -94,5 +102,11 @@ namespace SharePointHost
     public class NewHireAssociationWebPart : AssociationWebPart
     {
         public override Guid WorkflowTemplateId { get { return Global.NewHireTemplateId; } }
+
+        /// <summary>After the library has saved the association: writes it to the site's log.</summary>
+        protected override void PostAssociationActions()
+        {
+            Console.WriteLine("[host] association saved: " + _associationName);
+        }
     }
 }

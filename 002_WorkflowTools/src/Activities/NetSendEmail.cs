@@ -32,8 +32,10 @@ namespace WorkflowTools.Activities
 
         public ActivityAttachment(System.IO.Stream strm, String name)
         {
-            _bytes = new byte[strm.Length];
-            strm.Read(_bytes, 0, (int)strm.Length);
+            // The whole stream, wherever its position stands; ReadBytes reads on until it has them all,
+            // where one Read may return fewer.
+            strm.Position = 0;
+            _bytes = new System.IO.BinaryReader(strm).ReadBytes((int)strm.Length);
             _name = name;
 
             strm.Close();

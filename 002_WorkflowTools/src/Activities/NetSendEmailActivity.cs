@@ -342,7 +342,10 @@ namespace WorkflowTools.Activities
                     msg.Sender = SyncAddress(msg.Sender, Sender);
                     msg.From = SyncAddress(msg.From, From);
                     msg.Body = Body;
-                    msg.BodyEncoding = BodyEncoding;
+                    // Setting Body picks an encoding for it; a null BodyEncoding keeps that one, as
+                    // Mono's send of a single-part body with attachments refuses a null encoding.
+                    if (BodyEncoding != null)
+                        msg.BodyEncoding = BodyEncoding;
                     msg.DeliveryNotificationOptions = DeliveryNotificationOptions;
                     msg.IsBodyHtml = IsBodyHtml;
                     msg.Priority = Priority;
@@ -372,12 +375,16 @@ namespace WorkflowTools.Activities
                             }
                         }
 
-                        // Adds a text/plain alternate view built from the same Body, with 7-bit
-                        // transfer encoding. Body must be non-null here, otherwise this call
-                        // fails.
-                        AlternateView plainView = AlternateView.CreateAlternateViewFromString(Body, new System.Net.Mime.ContentType("text/plain"));
-                        plainView.TransferEncoding = System.Net.Mime.TransferEncoding.SevenBit;
-                        msg.AlternateViews.Add(plainView);
+                        // A plain body gets a text/plain alternate view built from the same Body, with
+                        // 7-bit transfer encoding. Body must be non-null here, otherwise this call
+                        // fails. An HTML body gets none: mail clients show the last alternative,
+                        // which would be the raw markup.
+                        if (!IsBodyHtml)
+                        {
+                            AlternateView plainView = AlternateView.CreateAlternateViewFromString(Body, new System.Net.Mime.ContentType("text/plain"));
+                            plainView.TransferEncoding = System.Net.Mime.TransferEncoding.SevenBit;
+                            msg.AlternateViews.Add(plainView);
+                        }
 
 
                         // A new client is created for each send. Only Host and Port are set, so

@@ -286,7 +286,10 @@ namespace WorkflowTools.Forms
         {
             SPWeb thisWeb = SPContext.Current.Web;
             
-            // Lets SharePoint accept writes to this web from the current request.
+            // Lets SharePoint accept writes to this web from the current request, once it carries
+            // this web's form digest.
+            if (!SPUtility.ValidateFormDigest())
+                throw new SPException("The security validation for this page is invalid.");
             thisWeb.AllowUnsafeUpdates = true;
             return Utilities.CreateWorkflowAssociation(
                 thisWeb,

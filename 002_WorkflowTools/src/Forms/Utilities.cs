@@ -374,9 +374,9 @@ namespace WorkflowTools.Forms
 
             template = web.WorkflowTemplates[workflowTemplateId];
 
-            // Unlike GetWorkflowAssociation, a content type id here takes precedence over a list
-            // id.
-            if (!String.IsNullOrEmpty(contentTypeId))
+            // As in GetWorkflowAssociation, a list id takes precedence over a content type id, so
+            // the association is made where it is looked up.
+            if (listId == Guid.Empty)
             {
                 contentType = web.ContentTypes[new SPContentTypeId(contentTypeId)];
                 assoc = CreateWorkflowAssociation(web, template, contentType, taskListName, historyListName, associationName, associationDescription, associationData, autoStartCreate, autoStartChange, manualStart);

@@ -216,7 +216,10 @@ namespace WorkflowTools.Pages
         protected SPWorkflowAssociation CreateAssociation()
         {
             SPWeb currentWeb = SPContext.Current.Web;
-            // Lets a GET request change the web, which the create step needs.
+            // Only a request that carries this web's form digest, as the page's own post does, may
+            // change the web: a page of another site can't read the digest to send it.
+            if (!SPUtility.ValidateFormDigest())
+                throw new SPException("The security validation for this page is invalid.");
             currentWeb.AllowUnsafeUpdates = true;
             return Forms.Utilities.CreateWorkflowAssociation(currentWeb, _listId, _contentTypeId,
                 _taskListId, _taskListName, _historyListId, _historyListName,

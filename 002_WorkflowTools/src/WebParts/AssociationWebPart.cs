@@ -221,6 +221,8 @@ namespace WorkflowTools.WebParts
                     _associationData);
             }
 
+            PostAssociationActions();
+
             Forms.AssociationStatic.RedirectToWorkflowSettings(SPContext.Current.Web, _listId, _contentTypeId);
         }
     }

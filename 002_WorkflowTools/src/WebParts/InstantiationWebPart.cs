@@ -25,7 +25,7 @@ namespace WorkflowTools.WebParts
     /// </summary>
     [Guid("100133b7-5a45-44b3-9b8e-c2478d530e05"),
     XmlRoot(Namespace = "http://schemas.prirevo.com/WorkflowTools"),
-    ToolboxData("<{0}:InstantiationWebPart></{0}:InstantiationWebPart")]
+    ToolboxData("<{0}:InstantiationWebPart></{0}:InstantiationWebPart>")]
     public class InstantiationWebPart : Microsoft.SharePoint.WebPartPages.WebPart
     {
         protected Guid _listId = Guid.Empty;
