@@ -16,7 +16,7 @@ case "${1:-}" in
     rm -rf "$SITE" "$R/tmp"; mkdir -p "$SITE/_layouts/NorteTor" "$R/tmp/nginx"
     dotnet build "$ROOT/stubs/SharePointHost" -nologo -v q -o "$SITE/bin" >/dev/null
     cp -r "$ROOT/stubs/SharePointHost/site/." "$SITE/"
-    cp "$ROOT"/001_NorteTor/src/Pages/*.aspx "$SITE/_layouts/NorteTor/"
+    cp "$ROOT"/NorteTor/Pages/*.aspx "$SITE/_layouts/NorteTor/"
     cat > "$R/nginx.conf" <<CONF
 daemon off;
 pid $R/nginx.pid.run;
