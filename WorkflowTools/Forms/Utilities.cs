@@ -20,9 +20,9 @@ namespace WorkflowTools.Forms
         /// <summary>
         /// SharePoint error codes that GetWorkflowSPExceptionMessage maps to user messages.
         /// </summary>
-        private const int ErrorWorkflowAlreadyRunning = -2130575205;
-        private const int ErrorVersionMismatch = -2130575339;
-        private const int ErrorAsyncStartFailed = -2130575338;
+        internal const int ErrorWorkflowAlreadyRunning = -2130575205;
+        internal const int ErrorVersionMismatch = -2130575339;
+        internal const int ErrorAsyncStartFailed = -2130575338;
 
         //
         // Get a value from the form.  We can go one of two ways - if the intent of the page is to 

@@ -245,15 +245,15 @@ namespace WorkflowTools.WebParts
                 String msg;
 
                 // workflow already running
-                if (spe.ErrorCode == -2130575205)
+                if (spe.ErrorCode == Forms.Utilities.ErrorWorkflowAlreadyRunning)
                     msg = SPResource.GetString("WorkflowFailedAlreadyRunningMessage");
 
                 // list version mismatch
-                else if (spe.ErrorCode == -2130575339)
+                else if (spe.ErrorCode == Forms.Utilities.ErrorVersionMismatch)
                     msg = SPResource.GetString("ListVersionMismatch");
 
                 // validation failed
-                else if (spe.ErrorCode == -2130575338)
+                else if (spe.ErrorCode == Forms.Utilities.ErrorAsyncStartFailed)
                     msg = spe.Message;
 
                 else
