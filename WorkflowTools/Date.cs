@@ -179,8 +179,7 @@ namespace WorkflowTools
         public bool IsWorkDay(DateTime date, bool[] workdays)
         {
             // Checks only the day of the week. Holidays are ignored here; see IsWorkingDay.
-            bool retVal = workdays[(int)date.DayOfWeek];
-            return retVal;
+            return workdays[(int)date.DayOfWeek];
         }
 
         public DateTime MakeWorkDay(DateTime date)
@@ -409,19 +408,17 @@ namespace WorkflowTools
             if (instance > 0)
             {
                 int start = 1 + (instance - 1) * 7;
-                int header = 7;
-                DayOfWeek dow2 = dow;
-                DateTime dt = new DateTime(Year, Month, (instance - 1) * 7 + 1);
-                dom = start + (header + ((int)dow2 - (int)dt.DayOfWeek)) % 7;
+                DateTime dt = new DateTime(Year, Month, start);
+                dom = start + (7 + ((int)dow - (int)dt.DayOfWeek)) % 7;
             }
             else if (instance == -1)
             {
                 DateTime dt = new DateTime(Year, Month, 1);
                 dt = dt.AddMonths(1);
-                DateTime next = dt.AddDays(-1.0);
+                DateTime lastDay = dt.AddDays(-1.0);
                 // Steps back from the month's last day to the nearest matching weekday. Example:
                 // May 2015 ends on Sunday (0), so Monday gives 31 - (7 - 1) % 7 = 25.
-                dom = next.Day - (7 + ((int)next.DayOfWeek - (int)dow)) % 7;
+                dom = lastDay.Day - (7 + ((int)lastDay.DayOfWeek - (int)dow)) % 7;
             }
             else
             {

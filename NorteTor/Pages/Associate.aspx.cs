@@ -41,7 +41,7 @@ namespace NorteTor.Pages
 
         protected void btnAssociate_Click(object sender, EventArgs e)
         {
-            SPWorkflowAssociation objWorkflowAssociation = base.GetCreateAssociation();
+            base.GetCreateAssociation();
 
             base.RedirectToWorkflowSettings(SPContext.Current.Web);
         }

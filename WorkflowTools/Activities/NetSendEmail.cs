@@ -11,8 +11,6 @@ namespace WorkflowTools.Activities
         {
             System.Workflow.ComponentModel.Compiler.ValidationErrorCollection errors = new System.Workflow.ComponentModel.Compiler.ValidationErrorCollection(base.ValidateProperties(manager, obj));
 
-            NetSendEmailActivity netSendEmail = (NetSendEmailActivity)obj;
-
             return errors;
         }
 

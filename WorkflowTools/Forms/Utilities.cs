@@ -243,7 +243,7 @@ namespace WorkflowTools.Forms
             {   // This is the case where it's assoicated with a list
                 if (_associationId != Guid.Empty)
                 {   // Even though we had a list ID, the association ID was given - so use that
-                    assoc = web.Lists[_listId].WorkflowAssociations[_associationId]; ;
+                    assoc = web.Lists[_listId].WorkflowAssociations[_associationId];
                 }
                 else
                 {   // If we get here, we have a list, but no association ID.

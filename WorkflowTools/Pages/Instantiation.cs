@@ -101,8 +101,7 @@ namespace WorkflowTools.Pages
         /// </summary>
         protected string CreateWorkflowInstance()
         {
-            string retVal = Forms.Utilities.CreateWorkflowInstance(SPContext.Current.Web, _listId, _listItemId, _templateId, InstantiationData);
-            return retVal;
+            return Forms.Utilities.CreateWorkflowInstance(SPContext.Current.Web, _listId, _listItemId, _templateId, InstantiationData);
         }
 
         public delegate string UrlChange(string inUrl);
