@@ -162,7 +162,7 @@ namespace WorkflowTools.Pages
         /// <returns></returns>
         protected SPWorkflowAssociation GetAssociation()
         {
-            SPWorkflowAssociation assocToBeCreated = null;
+            SPWorkflowAssociation assoc = null;
             SPWeb currentWeb = SPContext.Current.Web;
             // Needs either a list id or a content type id. Otherwise this throws.
             if (!Forms.Utilities.IsValidWFAssoc(_listId, _contentTypeId))
@@ -172,7 +172,7 @@ namespace WorkflowTools.Pages
             {
                 if (_associationId != Guid.Empty)
                 {
-                    assocToBeCreated = currentWeb.Lists[_listId]
+                    assoc = currentWeb.Lists[_listId]
                         .WorkflowAssociations[_associationId];
                 }
                 else
@@ -195,7 +195,7 @@ namespace WorkflowTools.Pages
                 SPContentType associatedCT = currentWeb.ContentTypes[new SPContentTypeId(_contentTypeId)];
                 if (_associationId != Guid.Empty)
                 {
-                    assocToBeCreated = associatedCT.WorkflowAssociations[_associationId];
+                    assoc = associatedCT.WorkflowAssociations[_associationId];
                 }
                 else
                 {
@@ -210,7 +210,7 @@ namespace WorkflowTools.Pages
                     return null;
                 }
             }
-            return assocToBeCreated;
+            return assoc;
         }
 
         protected SPWorkflowAssociation CreateAssociation()

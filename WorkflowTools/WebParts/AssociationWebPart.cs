@@ -203,19 +203,19 @@ namespace WorkflowTools.WebParts
             // before saving.
             _associationData = GetAssociationData();
 
-            SPWorkflowAssociation assocToBeCreated = null;
+            SPWorkflowAssociation assoc = null;
             // A non-empty association id means the association already exists and is updated.
             // Otherwise a new one is made from the posted task and history lists.
             if (_associationId != Guid.Empty)
             {
-                assocToBeCreated = Forms.Utilities.GetWorkflowAssociation(SPContext.Current.Web, _listId, _contentTypeId, _associationId, WorkflowTemplateId);
-                Forms.Utilities.UpdateWorkflowAssocData(assocToBeCreated,
+                assoc = Forms.Utilities.GetWorkflowAssociation(SPContext.Current.Web, _listId, _contentTypeId, _associationId, WorkflowTemplateId);
+                Forms.Utilities.UpdateWorkflowAssocData(assoc,
                     _autoStartCreate, _autoStartChange, _manualStart, _associationDescription, _associationData,
                     SPContext.Current.Web, _listId, _contentTypeId);
             }
             else
             {
-                assocToBeCreated = Forms.Utilities.CreateWorkflowAssociation(SPContext.Current.Web, _listId, _contentTypeId,
+                assoc = Forms.Utilities.CreateWorkflowAssociation(SPContext.Current.Web, _listId, _contentTypeId,
                     _taskListId, _taskListName, _historyListId, _historyListName, WorkflowTemplateId, _associationName,
                     _autoStartCreate, _autoStartChange, _manualStart, _associationDescription,
                     _associationData);
