@@ -14,19 +14,14 @@ namespace NorteTor
         {
             get
             {
-                if ((m_DefaultInstance == null))
+                if (m_DefaultInstance == null)
                 {
-                    System.Threading.Monitor.Enter(m_SyncObject);
-                    try
+                    lock (m_SyncObject)
                     {
-                        if ((m_DefaultInstance == null))
+                        if (m_DefaultInstance == null)
                         {
                             m_DefaultInstance = new Settings();
                         }
-                    }
-                    finally
-                    {
-                        System.Threading.Monitor.Exit(m_SyncObject);
                     }
                 }
                 return m_DefaultInstance;
