@@ -342,7 +342,7 @@ namespace NorteTor
             add.Operation = DirectoryAttributeOperation.Add;
 
             ModifyRequest modification = new ModifyRequest(userDN, delete, add);
-            DirectoryResponse response = connection.SendRequest(modification);
+            connection.SendRequest(modification);
         }
 
         private static void SetPassword(
@@ -356,7 +356,7 @@ namespace NorteTor
             replace.Operation = DirectoryAttributeOperation.Replace;
 
             ModifyRequest modification = new ModifyRequest(userDN, replace);
-            DirectoryResponse response = connection.SendRequest(modification);
+            connection.SendRequest(modification);
         }
 
         private static byte[] GetPasswordData(string password)
