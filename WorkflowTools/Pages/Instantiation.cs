@@ -62,10 +62,10 @@ namespace WorkflowTools.Pages
                 _listId = new Guid(list);
 
             string id = GetContextValue("ID");
-            int retVal = 0;
-            if (!String.IsNullOrEmpty(id) && int.TryParse(id, out retVal)) 
+            int itemId = 0;
+            if (!String.IsNullOrEmpty(id) && int.TryParse(id, out itemId)) 
             {
-                _listItemId = retVal;
+                _listItemId = itemId;
             }
 
             string template = GetContextValue("TemplateId");

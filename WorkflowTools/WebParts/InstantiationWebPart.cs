@@ -215,23 +215,23 @@ namespace WorkflowTools.WebParts
         /// </summary>
         public virtual void CreateInstantiation()
         {
-            SPWeb w = SPControl.GetContextWeb(HttpContext.Current);
-            SPSite s = null;
-            SPWeb cw = null;
+            SPWeb contextWeb = SPControl.GetContextWeb(HttpContext.Current);
+            SPSite site = null;
+            SPWeb web = null;
 
             try
             {
-                s = new SPSite(w.Url);
-                s.AllowUnsafeUpdates = true;
+                site = new SPSite(contextWeb.Url);
+                site.AllowUnsafeUpdates = true;
 
-                cw = s.OpenWeb();
-                cw.AllowUnsafeUpdates = true;
+                web = site.OpenWeb();
+                web.AllowUnsafeUpdates = true;
 
-                SPList l = cw.Lists[_listId];
-                SPListItem li = l.GetItemById(_listItemId);
-                SPWorkflowAssociation wa = l.WorkflowAssociations[_templateId];
+                SPList list = web.Lists[_listId];
+                SPListItem item = list.GetItemById(_listItemId);
+                SPWorkflowAssociation assoc = list.WorkflowAssociations[_templateId];
 
-                s.WorkflowManager.StartWorkflow(li, wa, GetInstantiationData());
+                site.WorkflowManager.StartWorkflow(item, assoc, GetInstantiationData());
             }
 
             catch (ArgumentException ae)
@@ -265,16 +265,16 @@ namespace WorkflowTools.WebParts
 
             finally
             {
-                if (cw != null)
+                if (web != null)
                 {
-                    cw.Close();
-                    cw.Dispose();
+                    web.Close();
+                    web.Dispose();
                 }
 
-                if (s != null)
+                if (site != null)
                 {
-                    s.Close();
-                    s.Dispose();
+                    site.Close();
+                    site.Dispose();
                 }
             }
 
